@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Telsavex.Core.API;
-using Telsavex.Core.API.ApiModels;
-using Telsavex.Core.Services;
-using Telsavex.Core.Utils;
+using Eonevpn.Core.API;
+using Eonevpn.Core.API.ApiModels;
+using Eonevpn.Core.Services;
+using Eonevpn.Core.Utils;
 using Cynerio.App.Utils;
 using System;
 using System.Collections.Generic;

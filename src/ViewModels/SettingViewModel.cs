@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Telsavex.Core.Security;
-using Telsavex.Core.Utils;
+using Eonevpn.Core.Security;
+using Eonevpn.Core.Utils;
 using Cynerio.App.Constants;
 using Cynerio.App.Navigation;
 using Cynerio.App.Services.Interface;

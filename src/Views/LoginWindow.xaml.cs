@@ -7,8 +7,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
-using Telsavex.Core.Security;
-using Telsavex.Core.UiActions;
+using Eonevpn.Core.Security;
+using Eonevpn.Core.UiActions;
 using Cynerio.App.Navigation;
 using Cynerio.App.ViewModels;
 
@@ -85,7 +85,7 @@ namespace Cynerio.App.Views
             }
             catch (Exception ex)
             {
-                Telsavex.Core.Utils.LogManager.Instance.Log("AutoLogin Failed " + ex.Message);
+                Eonevpn.Core.Utils.LogManager.Instance.Log("AutoLogin Failed " + ex.Message);
             }
         }
 
