@@ -1,5 +1,5 @@
 // 벤더의 회원/VPN API 서버를 대신하는 스텁 (stand-in for the vendor's member/VPN API).
-// data.json 의 회원, 서비스, 공지, 앱 버전을 읽고 127.0.0.1 에서 CONTRACT.md 의 엔드포인트에 답한다.
+// data.json 의 회원, 서비스, 공지, 앱 버전을 읽고 127.0.0.1 에서 README 에 적힌 엔드포인트에 답한다.
 // 접속 정보의 서버 이름과 IP는 데이터일 뿐, 실제로 접속하지 않는다.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
