@@ -7,7 +7,6 @@
  * waits for the update check, shows the login window and then deletes leftover files.
  */
 using Cynerio.App.Constants;
-using Cynerio.App.Models;
 using Cynerio.App.ViewModels;
 using Eonevpn.Core.API;
 using Eonevpn.Core.Models;
@@ -263,7 +262,7 @@ namespace Cynerio.App
         /// <summary>
         /// The VPN is disconnected before the tray icon is hidden and the application shuts down.
         /// </summary>
-        private async void ExitApp()
+        internal async void ExitApp()
         {
             var Manager = VpnConnection.Instance;
 

@@ -5,6 +5,7 @@ using Eonevpn.Core.Models;
 using Eonevpn.Core.Security;
 using Eonevpn.Core.Services;
 using Eonevpn.Core.Utils;
+using Cynerio.App.Navigation;
 using Cynerio.App.Services.Interface;
 using Cynerio.App.Views;
 using Cynerio.App.Views.MessageBox;

@@ -37,6 +37,7 @@ namespace Cynerio.App.Views
             PasswordBox.KeyDown += LoginView_KeyDown;
 
             Loaded += LoginWindow_Loaded;
+            Unloaded += LoginWindow_Unloaded;
         }
 
         private void LoginWindow_Loaded(object sender, RoutedEventArgs e)

@@ -155,6 +155,19 @@ namespace Cynerio.App.Views
             Keyboard.ClearFocus();
         }
 
+        // 우측 드로어: 공지사항 / 설정 페이지로 이동
+        private async void NoticeMenu_Click(object sender, RoutedEventArgs e)
+        {
+            _viewModel!.IsRightDrawerOpen = false;
+            await NavigateToPage(new NoticeView());
+        }
+
+        private async void SettingMenu_Click(object sender, RoutedEventArgs e)
+        {
+            _viewModel!.IsRightDrawerOpen = false;
+            await NavigateToPage(new SettingView());
+        }
+
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             // 창 닫기 요청이 들어오면 기본적으로 취소한다. 창을 숨기자.
