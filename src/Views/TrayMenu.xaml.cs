@@ -21,7 +21,7 @@ namespace Cynerio.App.Views
 
         private void OpenButton_Click(object sender, RoutedEventArgs e)
         {
-            Hide();
+            HideMenu();
 
             var mainWindow = Application.Current.MainWindow;
             if (mainWindow == null) return;
@@ -38,12 +38,17 @@ namespace Cynerio.App.Views
 
         private void ExitButton_Click(object sender, RoutedEventArgs e)
         {
-            Hide();
+            HideMenu();
             ((App)Application.Current).ExitApp();
         }
 
         // 포커스를 잃으면 (메뉴 밖 클릭 등) 닫는다.
         private void Window_Deactivated(object sender, EventArgs e)
+        {
+            HideMenu();
+        }
+
+        private void HideMenu()
         {
             Hide();
             _isTrayMenuOpen = false;
