@@ -82,7 +82,7 @@ namespace Cynerio.App
         public TrayMenu? TrayMenu => _trayMenu;
 
         /// <summary>
-        /// Only ExitApp sets this, just before shutdown.
+        /// ExitApp sets this just before shutdown; PageFactory sets it only while it closes a window.
         /// </summary>
         public bool _isExit = false;
 
@@ -340,6 +340,7 @@ namespace Cynerio.App
             };
 
             _window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            MainWindow = _window;
 
             _window.Show();
 
@@ -394,9 +395,9 @@ namespace Cynerio.App
             if (target.WindowState != WindowState.Normal)
                 target.WindowState = WindowState.Normal;
 
-            // Activation always uses the login window, even when the target found above is a
-            // different window.
-            if (_window is not null)
+            // Activation uses the first login window while it is open, even when the target found
+            // above is a different window.
+            if (_window is { IsLoaded: true })
             {
                 var wasTop = _window.Topmost;
                 _window.Topmost = true;

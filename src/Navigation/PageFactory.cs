@@ -1,8 +1,8 @@
 /*
  * Builds the app's windows and first page. Logging in (or auto-login) shows the main window and
- * hides the login window; logging out closes the main window for real, so its Unloaded handler
- * disposes the hotkey hook, the pipe server and the logout handler, and a new login window takes
- * its place as the application's main window.
+ * closes the login window, whose Unloaded handler disposes its view model; logging out closes the
+ * main window for real, so its Unloaded handler disposes the hotkey hook, the pipe server and the
+ * logout handler, and a new login window takes its place as the application's main window.
  */
 using Cynerio.App.Views;
 using Eonevpn.Core.Security;
@@ -26,15 +26,7 @@ namespace Cynerio.App.Navigation
             loginWindow.Show();
             loginWindow.Activate();
 
-            if (oldWindow != null)
-            {
-                // Window_Closing 은 _isExit 가 아니면 닫기를 취소하고 숨기기만 하므로,
-                // 이 창을 실제로 닫는 동안만 켠다.
-                var app = (App)Application.Current;
-                app._isExit = true;
-                oldWindow.Close();
-                app._isExit = false;
-            }
+            Close(oldWindow);
         }
 
         public static void CreateMainWindow()
@@ -46,8 +38,21 @@ namespace Cynerio.App.Navigation
             mainWindow.Show();
             mainWindow.Activate();
 
-            // 로그인 창은 닫지 않고 숨긴다 (App 이 처음 로그인 창을 계속 참조한다).
-            loginWindow?.Hide();
+            Close(loginWindow);
+        }
+
+        // Window_Closing 은 _isExit 가 아니면 닫기를 취소하고 숨기기만 하므로, 창을 실제로 닫는 동안만 켠다.
+        private static void Close(Window window)
+        {
+            if (window == null)
+            {
+                return;
+            }
+
+            var app = (App)Application.Current;
+            app._isExit = true;
+            window.Close();
+            app._isExit = false;
         }
 
         // 첫 페이지: 서비스 목록, sub 회원은 로그인 아이디가 곧 서비스 아이디이므로 그 서비스의 상세
