@@ -15,43 +15,36 @@ namespace Cynerio.App.Navigation
     {
         public static void CreateLoginWindow()
         {
-            var oldWindow = Application.Current.MainWindow;
-
             // "Login" 제목은 App.ActivateExistingInstance 가 찾는 제목과 같아야 한다.
-            var loginWindow = new LoginWindow
+            Replace(new LoginWindow
             {
                 Title = "Login"
-            };
-            Application.Current.MainWindow = loginWindow;
-            loginWindow.Show();
-            loginWindow.Activate();
-
-            Close(oldWindow);
+            });
         }
 
         public static void CreateMainWindow()
         {
-            var loginWindow = Application.Current.MainWindow;
-
-            var mainWindow = new MainWindow();
-            Application.Current.MainWindow = mainWindow;
-            mainWindow.Show();
-            mainWindow.Activate();
-
-            Close(loginWindow);
+            Replace(new MainWindow());
         }
 
-        // Window_Closing 은 _isExit 가 아니면 닫기를 취소하고 숨기기만 하므로, 창을 실제로 닫는 동안만 켠다.
-        private static void Close(Window window)
+        // 새 창을 앱의 메인 창으로 띄우고 이전 메인 창은 실제로 닫는다.
+        // Window_Closing 은 _isExit 가 아니면 닫기를 취소하고 숨기기만 하므로, 닫는 동안만 켠다.
+        private static void Replace(Window window)
         {
-            if (window == null)
+            var oldWindow = Application.Current.MainWindow;
+
+            Application.Current.MainWindow = window;
+            window.Show();
+            window.Activate();
+
+            if (oldWindow == null)
             {
                 return;
             }
 
             var app = (App)Application.Current;
             app._isExit = true;
-            window.Close();
+            oldWindow.Close();
             app._isExit = false;
         }
 
