@@ -67,6 +67,15 @@ namespace Cynerio.App
         [DllImport("user32.dll")]
         private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
+        /// <summary>
+        /// Lets a lower-integrity process (a plain second launch) post the given message to this
+        /// elevated process's windows; the filter is process-wide.
+        /// </summary>
+        [DllImport("user32.dll")]
+        private static extern bool ChangeWindowMessageFilter(uint message, uint dwFlag);
+
+        private const uint MSGFLT_ADD = 1;
+
         private const string MAIN_VIEW_NAME = "MainWindow";
         /// <summary>
         /// The static field keeps the mutex referenced for the life of the process, so the name
@@ -122,15 +131,12 @@ namespace Cynerio.App
             // only activates the running copy and exits.
             if (!IsRunAsAdministrator())
             {
-                // When the elevated copy starts, this process does no further setup; if the prompt
-                // is refused or the start throws, the result is false and the app shuts down.
-                var isRun = RestartAsAdmin();
-
-                if (!isRun)
-                {
-                    Shutdown();
-                }
-
+                // This process lets go of the mutex so that the elevated copy can claim the name,
+                // then shuts down whether or not that copy started (a refused prompt is logged).
+                _mutex.ReleaseMutex();
+                _mutex.Dispose();
+                RestartAsAdmin();
+                Shutdown();
                 return;
             }
 
@@ -180,6 +186,10 @@ namespace Cynerio.App
             SettingManager settingManager = new SettingManager("CynerioVPN");
             // This is awaited, so the login window appears only after the update check finishes.
             await settingManager.CheckForUpdatesAsync("Updater", 1);
+
+            // UIPI drops the show message from a plain second launch unless this elevated copy
+            // allows it, once and before the login window is shown.
+            ChangeWindowMessageFilter((uint)ShowAppMessage, MSGFLT_ADD);
 
             StartWindow();
 
