@@ -164,15 +164,15 @@ namespace Cynerio.App
                 _notifyIcon = null; // 아이콘 만들다 에러 → null
             }
 
-            // DataProtectionScope.LocalMachine lets any account on this machine decrypt the
-            // protected data, provided the same entropy bytes are supplied.
+            // DataProtectionScope.CurrentUser keeps the protected data readable only by the account
+            // that saved it.
             SecureSettings.Initialize(new SecureOptions
             {
                 BrandName = "CynerioVPN",
                 HomeURL = "https://vendor.example",
                 AdmURL = "https://adm.vendor.example",
                 Entropy = Encoding.UTF8.GetBytes("ENTROPY_PLACEHOLDER"),
-                Scope = DataProtectionScope.LocalMachine,
+                Scope = DataProtectionScope.CurrentUser,
 
                 DefaultConnectSelected = "사용 안함",
                 DefaultDisConnectSelected = "사용 안함",
@@ -276,10 +276,10 @@ namespace Cynerio.App
         {
             var Manager = VpnConnection.Instance;
 
-            await Manager?.DisconnectAsync();
+            if (Manager != null) await Manager.DisconnectAsync();
 
             _isExit = true;
-            _notifyIcon!.Visible = false;
+            if (_notifyIcon != null) _notifyIcon.Visible = false;
 
             Current.Shutdown();
             return;

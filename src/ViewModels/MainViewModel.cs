@@ -136,7 +136,7 @@ namespace Cynerio.App.ViewModels
 				var view = mainWindow.ContentArea.Content;
 				if (view is ServiceDetailView detailView
 					 && detailView.DataContext is ServiceDetailViewModel vm
-					 && vm.Service.SubId.Equals(VpnConnection.Instance.Session.SubId))
+					 && vm.Service.SubId.Equals(VpnConnection.Instance?.Session?.SubId))
 				{
 					// 연결 해제 버튼 클릭
 					vm.DisconnectCommand.Execute(null);
@@ -229,7 +229,7 @@ namespace Cynerio.App.ViewModels
 					case "stop":
 						_ = Task.Run(async () =>
 						{
-							return await VpnConnection.Instance?.DisconnectAsync();
+							return await (VpnConnection.Instance?.DisconnectAsync() ?? Task.FromResult(false));
 						});
 						break;
 				}

@@ -114,6 +114,7 @@ namespace Cynerio.App.ViewModels
 
 			CurrentPage++;
 			await LoadNoticesApi(CurrentPage, PageSize);
+			if (IsException) CurrentPage--;
 
 			IsMoreLoading = false;
 		}

@@ -326,7 +326,18 @@ namespace Cynerio.App.ViewModels
                 return;
             }
 
-            bool isActive = await _serviceClient.GetServiceActive(Service.SubId);
+            bool isActive;
+            try
+            {
+                isActive = await _serviceClient.GetServiceActive(Service.SubId);
+            }
+            catch (Exception ex)
+            {
+                _isConnectTry = false;
+                LogManager.Instance.Log($"Error checking service active: {ex.Message}");
+                return;
+            }
+
             if (isActive && !_dialogService.ShowConfirm("", AppConstants.PopupMessages.AtiveConnect))
             {
                 _isConnectTry = false;

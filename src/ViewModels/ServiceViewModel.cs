@@ -98,6 +98,7 @@ namespace Cynerio.App.ViewModels
             CurrentPage++;
 
             await LoadServicesApi(CurrentPage, PageSize);
+            if (IsException) CurrentPage--;
             IsMoreLoading = false;
         }
 

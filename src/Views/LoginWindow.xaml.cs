@@ -157,7 +157,7 @@ namespace Cynerio.App.Views
         private async void LoginButton_Click(object sender, RoutedEventArgs e)
         {
             string id = UserIdBox.Text.Trim() ?? string.Empty;
-            string pw = PasswordBox.Password.Trim() ?? string.Empty;
+            string pw = PasswordBox.Password ?? string.Empty;
             bool isAutoLogin = AutoLoginCheck.IsChecked ?? false;
 
             await _loginViewModel?.Login(id, pw, false, isAutoLogin);

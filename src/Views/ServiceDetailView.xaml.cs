@@ -46,8 +46,10 @@ namespace Cynerio.App.Views
         }
         private void ServiceDetailView_Unloaded(object sender, RoutedEventArgs e)
         {
-            // The handler removes itself first, so the cleanup runs only on the first unload.
+            // Both handlers are removed first, so the cleanup runs only on the first unload and a
+            // later load does not reach the released view model.
             Unloaded -= ServiceDetailView_Unloaded;
+            Loaded -= ServiceDetailView_Loaded;
 
             _vm?.UnSubscribeEvents();
             _vm?.Dispose();
