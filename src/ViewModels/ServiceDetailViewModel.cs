@@ -608,7 +608,7 @@ namespace Cynerio.App.ViewModels
             _timer.Tick -= TimerTick;
 
             UnSubscribeEvents();
-            (_serviceClient as IDisposable)?.Dispose();
+            _serviceClient?.Dispose();
             _connectingBox?.Close_Box();
             _connectingBox = null;
             _disconnectingBox?.Close_Box();

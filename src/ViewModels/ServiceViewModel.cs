@@ -201,7 +201,7 @@ namespace Cynerio.App.ViewModels
             _disposed = true;
 
             Services.Clear();
-            (_serviceClient as IDisposable)?.Dispose();
+            _serviceClient?.Dispose();
         }
     }
 }
