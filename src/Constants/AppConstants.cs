@@ -23,8 +23,8 @@ namespace Cynerio.App.Constants
             public const string DuplicateKey = "연결 단축키와 해제 단축키가 같습니다.\n서로 다른 키를 선택해 주세요.";
             public const string SettingSaved = "설정이 저장되었습니다.";
             // {0}: 현재 연결된 서비스 아이디
-            public const string DulicateConnect = "현재 {0} 서비스에 연결되어 있습니다.\n연결을 해제하고 새로 연결하시겠습니까?";
-            public const string AtiveConnect = "다른 곳에서 사용 중인 서비스입니다.\n연결하면 기존 연결이 끊어집니다. 연결하시겠습니까?";
+            public const string DuplicateConnect = "현재 {0} 서비스에 연결되어 있습니다.\n연결을 해제하고 새로 연결하시겠습니까?";
+            public const string ActiveConnect = "다른 곳에서 사용 중인 서비스입니다.\n연결하면 기존 연결이 끊어집니다. 연결하시겠습니까?";
             public const string NetworkError = "네트워크 연결이 원활하지 않습니다.\n잠시 후 다시 시도해 주세요.";
             public const string ConnectFailed = "VPN 연결에 실패했습니다.\n잠시 후 다시 시도해 주세요.";
             public const string ForceDisConnectFailed = "다른 곳에서 같은 서비스에 연결하여 연결이 해제되었습니다.";

@@ -320,7 +320,7 @@ namespace Cynerio.App.ViewModels
 
             _isConnectTry = true;
 
-            if (VpnConnection.Instance.IsConnected && !_dialogService.ShowConfirm(VpnConnection.Instance.Session.SubId, AppConstants.PopupMessages.DulicateConnect))
+            if (VpnConnection.Instance.IsConnected && !_dialogService.ShowConfirm(VpnConnection.Instance.Session.SubId, AppConstants.PopupMessages.DuplicateConnect))
             {
                 _isConnectTry = false;
                 return;
@@ -338,7 +338,7 @@ namespace Cynerio.App.ViewModels
                 return;
             }
 
-            if (isActive && !_dialogService.ShowConfirm("", AppConstants.PopupMessages.AtiveConnect))
+            if (isActive && !_dialogService.ShowConfirm("", AppConstants.PopupMessages.ActiveConnect))
             {
                 _isConnectTry = false;
                 return;
