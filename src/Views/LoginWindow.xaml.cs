@@ -30,9 +30,9 @@ namespace Cynerio.App.Views
             UserIdBox.TextChanged += Input_TextChanged;
             PasswordBox.PasswordChanged += Input_TextChanged;
             LoginButton.Click += LoginButton_Click;
-            SignupLink.Click += SignupLink_MouseLeftButtonDown;
+            SignupLink.Click += SignupLink_Click;
 
-            FindAccountLink.Click += FindAccountLink_MouseLeftButtonDown;
+            FindAccountLink.Click += FindAccountLink_Click;
             UserIdBox.KeyDown += LoginView_KeyDown;
             PasswordBox.KeyDown += LoginView_KeyDown;
 
@@ -51,9 +51,9 @@ namespace Cynerio.App.Views
             UserIdBox.TextChanged -= Input_TextChanged;
             PasswordBox.PasswordChanged -= Input_TextChanged;
             LoginButton.Click -= LoginButton_Click;
-            SignupLink.Click -= SignupLink_MouseLeftButtonDown;
+            SignupLink.Click -= SignupLink_Click;
 
-            FindAccountLink.Click -= FindAccountLink_MouseLeftButtonDown;
+            FindAccountLink.Click -= FindAccountLink_Click;
             UserIdBox.KeyDown -= LoginView_KeyDown;
             PasswordBox.KeyDown -= LoginView_KeyDown;
 
@@ -173,12 +173,12 @@ namespace Cynerio.App.Views
             }
         }
 
-        private void SignupLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void SignupLink_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://vpn-service.example/signup");
         }
 
-        private void FindAccountLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void FindAccountLink_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://vpn-service.example/user/find-id");
         }
