@@ -109,7 +109,7 @@ namespace Cynerio.App
 
             // The mutex is created before the argument check, so launches that only pass arguments
             // also test it; a false result means another process already holds the name.
-            _mutex = new Mutex(true, "CynerioVPN", out bool mutexCreatednewly);
+            _mutex = new Mutex(true, "CynerioVPN", out bool createdNew);
 
             // A launch with arguments always writes the file and exits, whether or not another
             // instance is running.
@@ -120,7 +120,7 @@ namespace Cynerio.App
                 return;
             }
 
-            if (!mutexCreatednewly)
+            if (!createdNew)
             {
                 ActivateExistingInstance();
                 Shutdown();

@@ -143,20 +143,20 @@ namespace Cynerio.App.ViewModels
 				}
 				else if (VpnConnection.Instance != null && VpnConnection.Instance.IsConnected)
 				{
-					ServiceViewModel vm1 = null;
+					ServiceViewModel serviceViewModel = null;
 					if (view is ServiceView serviceView
-						 && serviceView.DataContext is ServiceViewModel vm2)
+						 && serviceView.DataContext is ServiceViewModel listViewModel)
 					{
-						vm1 = vm2;
+						serviceViewModel = listViewModel;
 					}
 
 					// 연결 해제중 상자
 					var disConnectBox = _dialogService.DisConnectingBox();
 
 					var isDisconnect = await Task.Run(async () => await VpnConnection.Instance.DisconnectAsync());
-					if (vm1 != null && isDisconnect)
+					if (serviceViewModel != null && isDisconnect)
 					{
-						vm1.RefreshCommand.Execute(null);
+						serviceViewModel.RefreshCommand.Execute(null);
 					}
 
 					// 연결 해제중 상자 닫기
@@ -172,7 +172,7 @@ namespace Cynerio.App.ViewModels
 				switch (cmd.Cmd)
 				{
 					case "start":
-						bool isPrcs = false;
+						bool isProcessed = false;
 						System.Windows.Application.Current.Dispatcher.Invoke(() =>
 						{
 							if (Application.Current.MainWindow is MainWindow mainWindow
@@ -188,12 +188,12 @@ namespace Cynerio.App.ViewModels
 
 									// 연결
 									vm.ConnectCommand.Execute(null);
-									isPrcs = true;
+									isProcessed = true;
 								}
 							}
 						});
 
-						if (!isPrcs && !string.IsNullOrEmpty(cmd.SubId))	// PIPE 로 접속 id 값을 받을시 해당 서버로 접속
+						if (!isProcessed && !string.IsNullOrEmpty(cmd.SubId))	// PIPE 로 접속 id 값을 받을시 해당 서버로 접속
 						{
 							if (!VPNProtocol.EMPTY.Equals(cmd.Protocol))
 							{
