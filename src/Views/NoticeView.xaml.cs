@@ -78,7 +78,7 @@ namespace Cynerio.App.Views
             }
         }
 
-        private async void ScrollService_Change(object sender, ScrollChangedEventArgs e)
+        private async void ScrollNotice_Change(object sender, ScrollChangedEventArgs e)
         {
             // Changes caused by content or viewport resizing, such as appended items, are skipped,
             // so only scrolling itself can trigger a load.
